@@ -366,11 +366,11 @@ namespace RENVABEXElectronics.DUELink.Programmer
             Thread.Sleep(10);
             return index;
         }
-        public bool DUELinkRecord(bool isDriver, string script)
+        public bool DUELinkRecord(bool transceiver, string script)
         {
             string cmd = string.Empty;
             this.DUELinkProgramProgressChanged?.Invoke(0, Text.Text_DUE_Erasing);
-            if (isDriver == true)
+            if (transceiver == true)
             {
                 cmd = string.Format("new all");
                 this.SendDUELinkCommand(cmd, 100);

@@ -1,5 +1,4 @@
 using RENVABEXElectronics.DUELink;
-using RENVABEXElectronics.DUELink.Programmer.Properties;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
