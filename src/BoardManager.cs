@@ -71,6 +71,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
                     string latest_rtm = fwOb["DUELink"]?["boards"]?.Last()?["rtm-fw"]?.ToString() ?? "v048";
                     LatestRtm = latest_rtm;
+                    latestVer = latest_rtm;
 
                     firmwareLink = useDev
                         ? $"https://dev.boards.example/static/bin/fw/fw-{latest_rtm}.hex"
@@ -229,7 +230,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
                 catch (Exception ex)
                 {
                     Console.WriteLine("Error downloading file: " + ex.Message);
-                    return null;
+                    throw new Exception(Text.Text_Download_failed + link);
                 }
             }
         }
@@ -243,9 +244,14 @@ namespace RENVABEXElectronics.DUELink.Programmer
                     WebClient client = new WebClient();
                     string path = Path.Combine(Path.GetTempPath(), string.Format("tmp{0}.hex", DateTime.Now.Ticks));
                     client.DownloadFile(link, path);
-                    RawMemory _rawMemory = DeviceProgramming.FileFormat.IntelHex.ParseFile(path);
-                    File.Delete(path);
-                    return _rawMemory;
+                    try
+                    {
+                        return DeviceProgramming.FileFormat.IntelHex.ParseFile(path);
+                    }
+                    finally
+                    {
+                        File.Delete(path);
+                    }
                 }
                 catch
                 {
@@ -271,7 +277,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
                     WebClient client = new WebClient();
                     string path = Path.Combine(Path.GetTempPath(), string.Format("tmp{0}.hex", DateTime.Now.Ticks));
                     client.DownloadFile(link, path);
-                    var readStr = File.OpenRead(path);
+                    var readStr = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
                     return readStr;
                 }
                 catch
@@ -604,7 +610,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
             int t = timeout;
 
-            while (this.serialPort.ReadByte() != 'C' && t > 0)
+            while ((this.serialPort.BytesToRead == 0 || this.serialPort.ReadByte() != 'C') && t > 0)
             {
                 Thread.Sleep(1);
                 t--;
@@ -700,6 +706,8 @@ namespace RENVABEXElectronics.DUELink.Programmer
                                 catch (Exception)
                                 {
                                     MainWindow.MessageBoxShow(Text.Text_HoldPort, Text.Text_Caption_Title, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                    // Reset differs from every detected status, so the next pass opens the port again.
+                                    connectionStatus = ConnectionStatus.Reset;
                                     continue;
                                 }
 
@@ -732,7 +740,9 @@ namespace RENVABEXElectronics.DUELink.Programmer
                                     }
                                     catch
                                     {
-
+                                        this.DetectedDevicePID = null;
+                                        this.DetectedDeviceFirmware = null;
+                                        this.DetectedDeviceName = null;
                                     }
                                 }
                                 else
@@ -761,6 +771,8 @@ namespace RENVABEXElectronics.DUELink.Programmer
                                 catch (Exception)
                                 {
                                     MainWindow.MessageBoxShow(Text.Text_HoldPort, Text.Text_Caption_Title, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                                    // Reset differs from every detected status, so the next pass opens the port again.
+                                    connectionStatus = ConnectionStatus.Reset;
                                     continue;
                                 }
                                 try

@@ -488,8 +488,8 @@ namespace RENVABEXElectronics.DUELink.Programmer
 							break;
 						case 2:
 							// DfuDownload signals through dfuWritting: 1 while writing, 2 when no
-							// DFU device could be opened, and 0 when finished. The loop below
-							// spins on that flag with no sleep.
+							// DFU device could be opened or a write failed, and 0 when finished.
+							// The loop below spins on that flag with no sleep.
 							_ = DfuDownload(firmwareChecked, otpChecked);
 							while (dfuWritting == 1 && !IsClosing)
 							{
@@ -588,16 +588,9 @@ namespace RENVABEXElectronics.DUELink.Programmer
 							{
 								boardManager.DUELinkRecord(transceiver: false, testTex);
 							}
-							// Developer mode (modeManufacture false) skips the ESP32 step 7 and,
-							// after step 7's own branch, also the LED and test steps.
-							if (modeManufacture)
-							{
-								programStateCounter++;
-							}
-							else
-							{
-							programStateCounter += 2;
-							}
+							// Both modes go on to the ESP32 step 7. Developer mode (modeManufacture
+							// false) then skips the LED and test steps through step 7's own branch.
+							programStateCounter++;
 							break;
 							case 7:
 							// The board is looked up by the detected PID, not by the list
@@ -937,39 +930,49 @@ namespace RENVABEXElectronics.DUELink.Programmer
 			{
 				Board board = boardManager.GetBoardList()[device_selected_index];
 				LibUsbDfu.Device device = board.DfuConnect();
+				int writeResult = 0;
 				if (device != null)
 				{
 					device.DownloadProgressChanged += new EventHandler<ProgressChangedEventArgs>(Device_DownloadProgressChanged);
-					// Firmware is written before OTP. The one-second pauses around the OTP write
-					// separate it from the firmware download and from Go.
-					if (firmware == true)
-					{
-						progressbarSts = Text.Text_DFU_FwWritting;
-						base.Dispatcher.Invoke(delegate
-						{
-							ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
-						});
-						device.DownloadFirmware(board.FirmwareRawMemory);
-					}
-					if (otp == true)
-					{
-						progressbarSts = Text.Text_DFU_OtpWritting;
-						base.Dispatcher.Invoke(delegate
-						{
-							ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
-						});
-						Thread.Sleep(1000);
-						device.DownloadFirmware(board.OtpRawMemory);
-						Thread.Sleep(1000);
-					}
-					// Go() errors are ignored. After a jump the device may already have left DFU,
-					// and the status watcher reports the result.
 					try
 					{
-						device.Go();
+						// Firmware is written before OTP. The one-second pauses around the OTP write
+						// separate it from the firmware download and from Go.
+						if (firmware == true)
+						{
+							progressbarSts = Text.Text_DFU_FwWritting;
+							base.Dispatcher.Invoke(delegate
+							{
+								ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
+							});
+							device.DownloadFirmware(board.FirmwareRawMemory);
+						}
+						if (otp == true)
+						{
+							progressbarSts = Text.Text_DFU_OtpWritting;
+							base.Dispatcher.Invoke(delegate
+							{
+								ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
+							});
+							Thread.Sleep(1000);
+							device.DownloadFirmware(board.OtpRawMemory);
+							Thread.Sleep(1000);
+						}
+						// Go() errors are ignored. After a jump the device may already have left DFU,
+						// and the status watcher reports the result.
+						try
+						{
+							device.Go();
+						}
+						catch (Exception)
+						{
+						}
 					}
 					catch (Exception)
 					{
+						// A failed write is reported as 2, as a missing device is, once the
+						// device below is closed and disposed.
+						writeResult = 2;
 					}
 					device.DownloadProgressChanged -= new EventHandler<ProgressChangedEventArgs>(Device_DownloadProgressChanged);
 					device.Close();
@@ -980,9 +983,9 @@ namespace RENVABEXElectronics.DUELink.Programmer
 					dfuWritting = 2;
 					return;
 				}
-				// 0 is written only after the device is closed and disposed, so the waiting step
-				// never proceeds while the USB handle is still held.
-				dfuWritting = 0;
+				// 0 or 2 is written only after the device is closed and disposed, so the waiting
+				// step never goes on while the USB handle is still held.
+				dfuWritting = writeResult;
 			});
 		}
 
@@ -1329,22 +1332,24 @@ namespace RENVABEXElectronics.DUELink.Programmer
 		}
 
 		/// <summary>
-		/// This blocks the caller by polling every 1 ms until EspProgram2 has finished. It must not
-		/// be called on the UI thread, because EspProgram2 uses Dispatcher.Invoke.
+		/// This blocks the caller by polling every 1 ms until EspProgram2 has finished, and then
+		/// throws its error, if any. It must not be called on the UI thread, because EspProgram2
+		/// uses Dispatcher.Invoke.
 		/// </summary>
 		private void EspProgram()
 		{
 			bool cmdin = true;
-			Task.Run(async delegate
+			Task espTask = Task.Run(async delegate
 			{
 				await EspProgram2();
 				cmdin = false;
 			});
-			while (cmdin)
+			while (cmdin && !espTask.IsFaulted)
 			{
 				Thread.Sleep(1);
 			}
 			Thread.Sleep(1);
+			espTask.GetAwaiter().GetResult();
 		}
 
 		/// <summary>
@@ -1421,35 +1426,45 @@ namespace RENVABEXElectronics.DUELink.Programmer
 			{
 				Board board = boardManager.GetBoardList()[device_selected_index];
 				LibUsbDfu.Device device = board.DfuConnect();
+				int writeResult = 0;
 				if (device != null)
 				{
 					device.DownloadProgressChanged += new EventHandler<ProgressChangedEventArgs>(Device_DownloadProgressChanged);
-					if (firmware == true)
-					{
-						progressbarSts = Text.Text_DFU_FwWritting;
-						base.Dispatcher.Invoke(delegate
-						{
-							ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
-						});
-						device.DownloadFirmware(Board.FirmwareRawLocalMemory);
-					}
-					if (otp == true)
-					{
-						progressbarSts = Text.Text_DFU_OtpWritting;
-						base.Dispatcher.Invoke(delegate
-						{
-							ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
-						});
-						Thread.Sleep(1000);
-						device.DownloadFirmware(board.OtpRawMemory);
-						Thread.Sleep(1000);
-					}
 					try
 					{
-						device.Go();
+						if (firmware == true)
+						{
+							progressbarSts = Text.Text_DFU_FwWritting;
+							base.Dispatcher.Invoke(delegate
+							{
+								ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
+							});
+							device.DownloadFirmware(Board.FirmwareRawLocalMemory);
+						}
+						if (otp == true)
+						{
+							progressbarSts = Text.Text_DFU_OtpWritting;
+							base.Dispatcher.Invoke(delegate
+							{
+								ProgressBarUpdate(0L, 100L, progressbarSts, showPercent: true, defaultColor);
+							});
+							Thread.Sleep(1000);
+							device.DownloadFirmware(board.OtpRawMemory);
+							Thread.Sleep(1000);
+						}
+						try
+						{
+							device.Go();
+						}
+						catch (Exception)
+						{
+						}
 					}
 					catch (Exception)
 					{
+						// A failed write is reported as 2, as a missing device is, once the
+						// device below is closed and disposed.
+						writeResult = 2;
 					}
 					device.DownloadProgressChanged -= new EventHandler<ProgressChangedEventArgs>(Device_DownloadProgressChanged);
 					device.Close();
@@ -1460,7 +1475,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 					dfuWritting = 2;
 					return;
 				}
-				dfuWritting = 0;
+				dfuWritting = writeResult;
 			});
 		}
 
