@@ -22,8 +22,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 	public partial class MainWindow : Window
 	{
 		/// <summary>
-		/// The log colour comes from the Run foreground, so these brushes are compared by reference
-		/// in Print; a new brush of the same colour would not match.
+		/// The log colour comes from the Run foreground.
 		/// </summary>
 		private static Brush responsedColor = Brushes.Blue;
 
@@ -142,7 +141,6 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
 		private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			int selectedIndex = tabControl.SelectedIndex;
 			UpdateButtons();
 		}
 	
@@ -181,7 +179,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
 		private void SetConnectionImageBox(ConnectionStatus con)
 		{
-			base.Dispatcher.Invoke(new Action(delegate
+			base.Dispatcher.Invoke(delegate
 			{
 				switch (con)
 				{
@@ -214,7 +212,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 				default:
 					break;
 				}
-			}));
+			});
 		}
 
 		/// <summary>
@@ -323,15 +321,6 @@ namespace RENVABEXElectronics.DUELink.Programmer
 					this.logTextBuf += "\n";
 					base.Dispatcher.Invoke(delegate
 					{
-						System.Windows.Media.Color fromRgb = Color.FromRgb(0, 0, 0);
-						if (color == MainWindow.responsedColor)
-						{
-							fromRgb = Color.FromRgb(0, 0, 255);
-						}
-						if (color == MainWindow.failedColor)
-						{
-							fromRgb = Color.FromRgb(byte.MaxValue, 0, 0);
-						}
 						// Once the document holds more than 9999 blocks it is cleared completely
 						// rather than trimmed.
 						if (this.logTextBox.Document.Blocks.Count > 9999)
@@ -1075,7 +1064,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
 		private void UpdateListview()
 		{
-			base.Dispatcher.Invoke(new Action(delegate
+			base.Dispatcher.Invoke(delegate
 			{
 				switch (connectionSts)
 				{
@@ -1094,7 +1083,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 				default:
 					break;
 				}
-			}));
+			});
 		}
 
 		/// <summary>
@@ -1283,7 +1272,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 		{
 			if (mainwindow != null)
 			{
-				mainwindow.Dispatcher.Invoke((Func<MessageBoxResult>)(() => MessageBox.Show(mainwindow, message, caption, button, image)));
+				mainwindow.Dispatcher.Invoke(() => MessageBox.Show(mainwindow, message, caption, button, image));
 			}
 		}
 
@@ -1365,8 +1354,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 			System.IO.Ports.SerialPort tempSerial = boardManager.GetSerialPort();
 			EspDotNet.Communication.Communicator communicator = toolbox.CreateCommunicator(tempSerial);
 			EspDotNet.Loaders.ILoader loader = await toolbox.StartBootloaderAsync(communicator, token);
-			EspDotNet.ChipTypes chipType = (EspDotNet.ChipTypes)4;
-			EspDotNet.Tools.Firmware.DefaultFirmwareProviders.GetSoftloaderForDevice(chipType);
+			EspDotNet.ChipTypes chipType = EspDotNet.ChipTypes.ESP32;
 			base.Dispatcher.Invoke(delegate
 			{
 				ProgressBarUpdate(0L, 100L, "Connecting to ESP32 bootloader...", showPercent: false, defaultColor);
@@ -1379,7 +1367,6 @@ namespace RENVABEXElectronics.DUELink.Programmer
 			await Task.Delay(1);
 			Thread.Sleep(1);
 			await toolbox.EraseFlashAsync(softloader, default(CancellationToken));
-			_ = new EspDotNet.Tools.UploadFlashTool(softloader);
 			Board board = boardManager.GetBoardList()[device_selected_index];
 			// .Result blocks this async method until the download of the link completes.
 			System.IO.Stream firmware_stream = BoardManager.GetStreamFromLink(board.Esp32fwLink).Result;

@@ -65,29 +65,8 @@ namespace EspDotNet.Loaders.SoftLoader
     }
 }
 
-namespace EspDotNet.Tools.Firmware
-{
-    public static class DefaultFirmwareProviders
-    {
-        /// <summary>
-        /// The stand-in holds no soft loader image, so this gives an empty one.
-        /// </summary>
-        public static byte[] GetSoftloaderForDevice(ChipTypes chipType)
-        {
-            return Array.Empty<byte>();
-        }
-    }
-}
-
 namespace EspDotNet.Tools
 {
-    public class UploadFlashTool
-    {
-        public UploadFlashTool(Loaders.SoftLoader.SoftLoader loader)
-        {
-        }
-    }
-
     public class UploadFlashDeflatedTool
     {
         const int BlockSize = 1024;
