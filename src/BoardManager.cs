@@ -15,7 +15,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using ReadOnlyAttribute = System.ComponentModel.ReadOnlyAttribute;
 
 namespace RENVABEXElectronics.DUELink.Programmer
 {
@@ -163,7 +162,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
         {
             foreach (Board b in this.boards)
             {
-                if (b.PID == pid.ToString())
+                if (b.PID == pid)
                 {
                     return b.Name;
                 }
@@ -174,7 +173,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
         {
             foreach (Board b in this.boards)
             {
-                if (b.PID == pid.ToString())
+                if (b.PID == pid)
                 {
                     return b;
                 }
@@ -264,8 +263,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
         public static RawMemory GetRawHexMemoryFromLocal(string path)
         {
-            RawMemory _rawMemory = DeviceProgramming.FileFormat.IntelHex.ParseFile(path);
-            return _rawMemory;
+            return DeviceProgramming.FileFormat.IntelHex.ParseFile(path);
         }
         public static async Task<Stream> GetStreamFromLink(string link)
         {
@@ -378,19 +376,19 @@ namespace RENVABEXElectronics.DUELink.Programmer
             this.DUELinkProgramProgressChanged?.Invoke(0, Text.Text_DUE_Erasing);
             if (transceiver == true)
             {
-                cmd = string.Format("new all");
+                cmd = "new all";
                 this.SendDUELinkCommand(cmd, 100);
             }
             else
             {
-                cmd = string.Format("Region(1)");
+                cmd = "Region(1)";
                 this.SendDUELinkCommand(cmd, 100);
 
-                cmd = string.Format("new");
+                cmd = "new";
                 this.SendDUELinkCommand(cmd, 100);
             }
 
-            this.DUELinkProgramProgressChanged?.Invoke(005, Text.Text_DUEScript_Writting);
+            this.DUELinkProgramProgressChanged?.Invoke(5, Text.Text_DUEScript_Writting);
 
             cmd = "pgmbrst()";
             byte[] char_arr = System.Text.Encoding.UTF8.GetBytes(script);
@@ -460,9 +458,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
                         System.Threading.Thread.Sleep(10);
                     }
 
-                    string cmd = string.Empty; ;
-                    cmd = "Test()";
-                    string result = this.SendDUELinkCommand(cmd, 3000);
+                    string result = this.SendDUELinkCommand("Test()", 3000);
 
                     if (result != null && result.Contains(Text.Text_Staring_test) == true)
                     {
@@ -652,18 +648,14 @@ namespace RENVABEXElectronics.DUELink.Programmer
                         if (IsUsbDeviceConnected(RENVABEX_VID_STR, DL_PID_STR))
                         {
                             connectionStatus = ConnectionStatus.DUELinkConnect;
-                            string vid = "VID_1B9F";
-                            string pid = "PID_F300";
-                            comPort = GetConnectionPort(vid, pid);
+                            comPort = GetConnectionPort("VID_" + RENVABEX_VID_STR, "PID_" + DL_PID_STR);
                         }
                         else if (IsUsbDeviceConnected(STM32_VID_STR, STM32_PID_STR))
                         {
                             connectionStatus = ConnectionStatus.DFUConnect;
                         }else if(IsUsbDeviceConnected(RENVABEX_VID_STR, MB_PID_STR))
                         {
-                            string vid = "VID_1B9F";
-                            string pid = "PID_F301";
-                            comPort = GetConnectionPort(vid, pid);
+                            comPort = GetConnectionPort("VID_" + RENVABEX_VID_STR, "PID_" + MB_PID_STR);
                             connectionStatus = ConnectionStatus.MicroBlockConnect;
                         }
                         else

@@ -1,4 +1,3 @@
-using RENVABEXElectronics.DUELink;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -13,9 +12,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using MenuItem = System.Windows.Controls.MenuItem;
-using MessageBox = System.Windows.MessageBox;
-using Panel = System.Windows.Controls.Panel;
 
 namespace RENVABEXElectronics.DUELink.Programmer
 {
