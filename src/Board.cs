@@ -10,7 +10,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 {
     public class Board
     {
-        bool build = false;
+        bool built = false;
         Device dfuDevice;
 
         public string Name { get; set; }
@@ -83,7 +83,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
         /// </summary>
         public void Build()
         {
-            if (build) return;
+            if (built) return;
 
              
             Uri uri = new Uri(this.ImgLink);
@@ -99,7 +99,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
             this.OtpRawMemory = BoardManager.GetRawMemoryFromString(Utils.GenerateHexOtp(Convert.ToInt32(PID, 16)));
 
             // This is set only after all downloads and conversions have succeeded.
-            this.build = true;
+            this.built = true;
         }
         public Device DfuConnect()
         {

@@ -195,10 +195,10 @@ namespace RENVABEXElectronics.DUELink.Programmer
                         {
                             using (StreamReader readStream = new StreamReader(resStream))
                             {
-                                string hexstr = readStream.ReadToEnd();
+                                string text = readStream.ReadToEnd();
                                 resp.Close();
                                 resp.Dispose();
-                                return hexstr;
+                                return text;
                             }
                         }
 
@@ -721,10 +721,10 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
                                     try
                                     {
-                                        int index = int.Parse(this.SendDUELinkCommand("info(0)", 100));
+                                        int pid = int.Parse(this.SendDUELinkCommand("info(0)", 100));
 
                                         // Firmware ID hex leading w 0's to be 6 digits
-                                        this.DetectedDevicePID = "0x" + index.ToString("x6").ToUpper();
+                                        this.DetectedDevicePID = "0x" + pid.ToString("x6").ToUpper();
                                         this.DetectedDeviceFirmware = this.SendDUELinkCommand("info(1)", 100);
 
                                         //Board get the board name

@@ -375,7 +375,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 			bool? driverChecked = checkboxDriver.IsChecked;
 			bool? testChecked = checkboxTest.IsChecked;
 			string driverText = driverTextBox.Text;
-			string testTex = testTextBox.Text;
+			string testText = testTextBox.Text;
 			int count = 0;
 			int programStateCounter = state;
 			int selectedTaskCount = 0;
@@ -571,7 +571,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 						case 6:
 							if (testChecked.GetValueOrDefault())
 							{
-								boardManager.DUELinkRecord(transceiver: false, testTex);
+								boardManager.DUELinkRecord(transceiver: false, testText);
 							}
 							// Both modes go on to the ESP32 step 7. Developer mode (modeManufacture
 							// false) then skips the LED and test steps through step 7's own branch.
@@ -579,7 +579,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 							break;
 							case 7:
 							// The board is looked up by the detected PID, not by the list
-							// selection. EspProgram2, however, reads its firmware link from the
+							// selection. EspProgramAsync, however, reads its firmware link from the
 							// selected list entry.
 							Board espBoard = boardManager.GetBoardFromPID(boardManager.DetectedDevicePID);
 							if (espBoard.Esp32fwLink != string.Empty)
@@ -1317,8 +1317,8 @@ namespace RENVABEXElectronics.DUELink.Programmer
 		}
 
 		/// <summary>
-		/// This blocks the caller by polling every 1 ms until EspProgram2 has finished, and then
-		/// throws its error, if any. It must not be called on the UI thread, because EspProgram2
+		/// This blocks the caller by polling every 1 ms until EspProgramAsync has finished, and then
+		/// throws its error, if any. It must not be called on the UI thread, because EspProgramAsync
 		/// uses Dispatcher.Invoke.
 		/// </summary>
 		private void EspProgram()
@@ -1326,7 +1326,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 			bool cmdin = true;
 			Task espTask = Task.Run(async delegate
 			{
-				await EspProgram2();
+				await EspProgramAsync();
 				cmdin = false;
 			});
 			while (cmdin && !espTask.IsFaulted)
@@ -1342,7 +1342,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 		/// then upload the selected board's deflated image at address 0. Progress values p run from
 		/// 0 to 1 and are scaled to percent.
 		/// </summary>
-		private async Task<string> EspProgram2()
+		private async Task<string> EspProgramAsync()
 		{
 			CancellationTokenSource cts = new CancellationTokenSource();
 			CancellationToken token = cts.Token;
@@ -1396,7 +1396,7 @@ namespace RENVABEXElectronics.DUELink.Programmer
 
 		private void EspButtonClick(object sender, RoutedEventArgs e)
 		{
-			Task.Run(() => EspProgram2());
+			Task.Run(() => EspProgramAsync());
 		}
 		/// <summary>
 		/// This matches DfuDownload, but the firmware comes from the static

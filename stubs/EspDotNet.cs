@@ -1,5 +1,5 @@
 // Stand-in for the EspDotNet package, which no registry serves here; the ESP32 ROM bootloader
-// protocol would outgrow its one caller, MainWindow.EspProgram2. It talks to no chip: each step
+// protocol would outgrow its one caller, MainWindow.EspProgramAsync. It talks to no chip: each step
 // completes at once, and an upload reads its stream to the end and reports how much it has read.
 using System;
 using System.IO;
